@@ -61,7 +61,7 @@ public class NetworkTargetController : NetworkBehaviour {
             }
 
             if (localTrue && localPC.netId == _netID) {
-                localPC.NetworkcursorHitTime = time;
+                localPC.cursorHitTime = time;
             } else {
 
                 GameObject[] nonLocalPos = GameObject.FindGameObjectsWithTag ("NonLocalPlayer");
@@ -72,7 +72,7 @@ public class NetworkTargetController : NetworkBehaviour {
 
                     if (nonLocalPC != null) {
                         if (nonLocalPC.netId == _netID) {
-                            nonLocalPC.NetworkcursorHitTime = time;
+                            nonLocalPC.cursorHitTime = time;
                             break;
                         }
                     }
@@ -98,7 +98,7 @@ public class NetworkTargetController : NetworkBehaviour {
         }
 
         if (localTrue && localPC.netId == _netID) {
-            localPC.NetworkcursorHitTime = _time;
+            localPC.cursorHitTime = _time;
         } else {
             GameObject[] nonLocalPos = GameObject.FindGameObjectsWithTag ("NonLocalPlayer");
 
@@ -108,7 +108,7 @@ public class NetworkTargetController : NetworkBehaviour {
 
                 if (nonLocalPC != null) {
                     if (nonLocalPC.netId == _netID) {
-                        nonLocalPC.NetworkcursorHitTime = _time;
+                        nonLocalPC.cursorHitTime = _time;
                         break;
                     }
                 }

@@ -161,7 +161,7 @@ public class PlaneCollisionController : MonoBehaviour {
         }
 
 
-        pC.CallCmdSpawnObjects (this.name, this.transform.position, this.transform.rotation, true, pC.gameObject, cut);
+        pC.CmdSpawnObjects (this.name, this.transform.position, this.transform.rotation, true, pC.gameObject, cut);
     }
 
     void DestroyedNotBody () {
@@ -182,7 +182,7 @@ public class PlaneCollisionController : MonoBehaviour {
         }
 
 
-        pC.CallCmdSpawnObjects (this.name, this.transform.position, this.transform.rotation, false, pC.gameObject, cut);
+        pC.CmdSpawnObjects (this.name, this.transform.position, this.transform.rotation, false, pC.gameObject, cut);
     }
 
     void OnTriggerEnter(Collider other) {
