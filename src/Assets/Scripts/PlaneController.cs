@@ -190,6 +190,7 @@ public class PlaneController : NetworkBehaviour
             string name = network.username;
             if (isServer){network.thisServer = true; username = name;}
             else{CmdSetUsername(name);}
+            NetworkServer.RegisterHandler(1002, OnServerReceiveVelocity);
             
 
             //Set dimensional values of the canvas (to determine scale of HUD indicators)
