@@ -214,7 +214,7 @@ public class Scene
                 Button button = named?.GetComponent<Button>();
                 EventSystem.current.pointerOverUI = true;
                 if (button != null && button.interactable) button.onClick.Invoke();
-                Engine.Frame(KeyCode.Mouse0);
+                Frames(1, KeyCode.Mouse0);
                 EventSystem.current.pointerOverUI = false;
                 break;
             case "type":
@@ -223,17 +223,17 @@ public class Scene
                 field.onSelect.Invoke(field.text);
                 field.text = text;
                 field.onValueChanged.Invoke(text);
-                Engine.Frame();
+                Frames(1);
                 field.onDeselect.Invoke(text);
                 break;
             case "slide":
                 named.GetComponent<Slider>().value = Number(w[2]);
-                Engine.Frame();
+                Frames(1);
                 break;
             case "join":
                 GameObject player = network.AddRemotePlayer(new Vector3(Number(w[2]), Number(w[3]), Number(w[4])));
                 if (player != null) player.GetComponent<PlaneController>().username = w[1];
-                Engine.Frame();
+                Frames(1);
                 break;
             default:
                 bool counted = int.TryParse(w[w.Length - 1], out int n);
@@ -245,7 +245,11 @@ public class Scene
 
     public void Frames(int n, params KeyCode[] keys)
     {
-        for (int i = 0; i < n && !quit; i++) Engine.Frame(keys);
+        for (int i = 0; i < n && !quit; i++)
+        {
+            Input.Set(keys, i == 0, i == n - 1);
+            Engine.Frame();
+        }
     }
 
     static float Number(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -253,9 +257,10 @@ public class Scene
     public string Status()
     {
         var others = GameObject.FindGameObjectsWithTag("NonLocalPlayer");
-        string status = string.Format(CultureInfo.InvariantCulture, "t={0:F2} menu={1} targets={2} players={3}", Time.time,
+        string status = string.Format(CultureInfo.InvariantCulture, "t={0:F2} menu={1} targets={2} players={3} bullets={4} flashes={5}", Time.time,
             network.mainScreen.gameObject.activeInHierarchy ? "shown" : "hidden",
-            others.Count(o => o.layer == 11), others.Count(o => o.GetComponent<PlaneController>() != null));
+            others.Count(o => o.layer == 11), others.Count(o => o.GetComponent<PlaneController>() != null),
+            UnityEngine.Object.FindObjectsOfType<BulletController>().Length, UnityEngine.Object.FindObjectsOfType<MuzzleFlashController>().Length);
         PlaneController pc = Local;
         if (pc == null) return status + " plane=none";
         var shown = pc.parentPanel.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).ToList();

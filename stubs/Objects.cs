@@ -21,6 +21,7 @@ namespace UnityEngine
         public override bool Equals(object o) => base.Equals(o);
         public override int GetHashCode() => base.GetHashCode();
 
+        public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live().SelectMany(g => g.components.OfType<T>()).ToArray();
         public static void Destroy(Object obj) { if (obj is GameObject go) Engine.destroys.Add(go); }
 
         public static T Instantiate<T>(T original) where T : Object => (T)(Object)Clone((GameObject)(Object)original);

@@ -80,7 +80,8 @@ namespace UnityEngine
                 bodies[i].transform.rotation = poses[i].Item2;
             }
 
-            var now = new HashSet<(Component, Component)>();
+            // Every touching pair stays in contact; of the new ones, a body meets another body at its first collider only
+            var touches = new List<(Component a, Component b, float t)>();
             for (int i = 0; i < spheres.Count; i++)
             {
                 SphereCollider a = spheres[i];
@@ -93,20 +94,23 @@ namespace UnityEngine
                     // closest approach of the two spheres over the step
                     Vector3 d0 = before[a] - before[b], d1 = a.transform.position - b.transform.position, dd = d1 - d0;
                     float len = Vector3.Dot(dd, dd), t = len > 0 ? Math.Clamp(-Vector3.Dot(d0, dd) / len, 0f, 1f) : 0f;
-                    if ((d0 + dd * t).magnitude <= a.radius + b.radius) now.Add((a, b));
+                    if ((d0 + dd * t).magnitude <= a.radius + b.radius) touches.Add((a, b, t));
                 }
                 if (Dynamic(ra) && !a.isTrigger)
                     foreach (Terrain ter in Terrain.activeTerrains)
-                        if (ter.Below(a.transform.position - new Vector3(0, a.radius, 0))) now.Add((a, ter));
+                        if (ter.Below(a.transform.position - new Vector3(0, a.radius, 0))) touches.Add((a, ter, 0f));
             }
-            foreach (var pair in now.Where(p => !contacts.Contains(p)).ToList())
+            var now = new HashSet<(Component, Component)>(touches.Select(h => (h.a, h.b)));
+            foreach (var hit in touches.Where(h => !contacts.Contains((h.a, h.b)))
+                .GroupBy(h => (Owner(h.a), h.b is Terrain ? h.a : Owner(h.b))).Select(g => g.OrderBy(h => h.t).First()).ToList())
             {
-                Send(pair.Item1, pair.Item2);
-                Send(pair.Item2, pair.Item1);
+                Send(hit.a, hit.b);
+                Send(hit.b, hit.a);
             }
             contacts = now;
         }
 
+        static Component Owner(Component c) => (Component)c.GetComponentInParent<Rigidbody>() ?? c;
         static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
 
         static void Send(Component self, Component other)
