@@ -28,7 +28,7 @@ public class Scene
         pc.rb.mass = 1.5f;
         pc.rb.angularDrag = 1f;
         pc.bulletForce = new Vector3(1000f, 0f, 0f);
-        pc.overallMult = 20f;
+        pc.overallMult = 40f;
 
         GameObject camera = Child("Main Camera", plane, new Vector3(-20f, 4f, 0f));
         camera.AddComponent<Camera>();
@@ -40,7 +40,7 @@ public class Scene
         pc.body = Part("Body", plane, pc, Vector3.zero, 1.5f);
         pc.eL = Part("Elevator", plane, pc, new Vector3(-4f, 0f, 0f), 1f);
         pc.propellorTR = Part("Propellor", plane, pc, new Vector3(3f, 0f, 0f), 1f).transform;
-        pc.rudder = Part("Rudder", plane, pc, new Vector3(-4f, 1f, 0f), 1f);
+        pc.rudder = Part("Rudder", plane, pc, new Vector3(-4f, 2f, 0f), 1f);
         pc.wing = Part("Wing", plane, pc, Vector3.zero, 3f);
         pc.elUp = new Mesh { name = "elUp" };
         pc.elDown = new Mesh { name = "elDown" };
