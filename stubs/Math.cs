@@ -51,11 +51,11 @@ namespace UnityEngine
 
         // Unity's order: z first, then x, then y
         public static Quaternion Euler(Vector3 e) => new Quaternion(N.Quaternion.CreateFromYawPitchRoll(e.y * Rad, e.x * Rad, e.z * Rad));
-        public static Quaternion AngleAxis(float radians, Vector3 axis) => new Quaternion(N.Quaternion.CreateFromAxisAngle(N.Vector3.Normalize(axis), radians));
-        public static Quaternion Inverse(Quaternion r) => new Quaternion(N.Quaternion.Inverse(r.q));
+        internal static Quaternion AngleAxis(float radians, Vector3 axis) => new Quaternion(N.Quaternion.CreateFromAxisAngle(N.Vector3.Normalize(axis), radians));
+        internal static Quaternion Inverse(Quaternion r) => new Quaternion(N.Quaternion.Inverse(r.q));
 
         // The rotation whose z axis is forward and whose y axis leans to up
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        internal static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
             N.Vector3 z = N.Vector3.Normalize(forward);
             N.Vector3 x = N.Vector3.Normalize(N.Vector3.Cross(up, z));

@@ -92,14 +92,13 @@ namespace UnityEngine.Networking
             if (!isConnected || !NetworkServer.handlers.TryGetValue(msgType, out NetworkMessageDelegate handler)) return false;
             var writer = new NetworkWriter();
             msg.Serialize(writer);
-            handler(new NetworkMessage { conn = connection, reader = new NetworkReader(writer.stream.ToArray()) });
+            handler(new NetworkMessage { reader = new NetworkReader(writer.stream.ToArray()) });
             return true;
         }
     }
 
     public class NetworkMessage
     {
-        public NetworkConnection conn;
         internal NetworkReader reader;
         public T ReadMessage<T>() where T : MessageBase, new()
         {

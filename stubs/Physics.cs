@@ -52,7 +52,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
+        static readonly Vector3 gravity = new Vector3(0, -9.81f, 0);
         internal static HashSet<(Component, Component)> contacts = new HashSet<(Component, Component)>();
 
         static bool Dynamic(Rigidbody rb) => rb != null && !rb.isKinematic;
@@ -82,6 +82,7 @@ namespace UnityEngine
 
             // Every touching pair stays in contact; of the new ones, a body meets another body at its first collider only
             var touches = new List<(Component a, Component b, float t)>();
+            Terrain[] terrains = Terrain.activeTerrains;
             for (int i = 0; i < spheres.Count; i++)
             {
                 SphereCollider a = spheres[i];
@@ -97,7 +98,7 @@ namespace UnityEngine
                     if ((d0 + dd * t).magnitude <= a.radius + b.radius) touches.Add((a, b, t));
                 }
                 if (Dynamic(ra) && !a.isTrigger)
-                    foreach (Terrain ter in Terrain.activeTerrains)
+                    foreach (Terrain ter in terrains)
                         if (ter.Below(a.transform.position - new Vector3(0, a.radius, 0))) touches.Add((a, ter, 0f));
             }
             var now = new HashSet<(Component, Component)>(touches.Select(h => (h.a, h.b)));
@@ -144,7 +145,7 @@ namespace UnityEngine
         public float detailObjectDensity;
         public float treeBillboardDistance;
         public float treeDistance;
-        public Vector3 size = new Vector3(1000, 0, 1000);
+        internal Vector3 size = new Vector3(1000, 0, 1000);
 
         public static Terrain[] activeTerrains => Engine.Live().SelectMany(g => g.components.OfType<Terrain>()).Where(t => t.enabled).ToArray();
         public static Terrain activeTerrain => activeTerrains.FirstOrDefault();
