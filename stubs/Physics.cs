@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Force, Acceleration, VelocityChange }
 
     public class Rigidbody : Component
     {
@@ -21,8 +21,7 @@ namespace UnityEngine
         {
             if (isKinematic) return;
             float dt = Time.fixedDeltaTime;
-            velocity += mode == ForceMode.Force ? force * (dt / mass) : mode == ForceMode.Acceleration ? force * dt
-                : mode == ForceMode.Impulse ? force / mass : force;
+            velocity += mode == ForceMode.Force ? force * (dt / mass) : mode == ForceMode.Acceleration ? force * dt : force;
         }
         public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque) { if (!isKinematic) angularVelocity += torque * (Time.fixedDeltaTime / mass); }
@@ -81,25 +80,27 @@ namespace UnityEngine
             }
 
             // Every touching pair stays in contact; of the new ones, a body meets another body at its first collider only
+            var body = spheres.ToDictionary(s => s, s => s.GetComponentInParent<Rigidbody>());
+            var after = spheres.ToDictionary(s => s, s => s.transform.position);
             var touches = new List<(Component a, Component b, float t)>();
             Terrain[] terrains = Terrain.activeTerrains;
             for (int i = 0; i < spheres.Count; i++)
             {
                 SphereCollider a = spheres[i];
-                Rigidbody ra = a.GetComponentInParent<Rigidbody>();
+                Rigidbody ra = body[a];
                 for (int j = i + 1; j < spheres.Count; j++)
                 {
                     SphereCollider b = spheres[j];
-                    Rigidbody rb = b.GetComponentInParent<Rigidbody>();
+                    Rigidbody rb = body[b];
                     if (ra == rb || !(Dynamic(ra) || Dynamic(rb))) continue;
                     // closest approach of the two spheres over the step
-                    Vector3 d0 = before[a] - before[b], d1 = a.transform.position - b.transform.position, dd = d1 - d0;
+                    Vector3 d0 = before[a] - before[b], d1 = after[a] - after[b], dd = d1 - d0;
                     float len = Vector3.Dot(dd, dd), t = len > 0 ? Math.Clamp(-Vector3.Dot(d0, dd) / len, 0f, 1f) : 0f;
                     if ((d0 + dd * t).magnitude <= a.radius + b.radius) touches.Add((a, b, t));
                 }
                 if (Dynamic(ra) && !a.isTrigger)
                     foreach (Terrain ter in terrains)
-                        if (ter.Below(a.transform.position - new Vector3(0, a.radius, 0))) touches.Add((a, ter, 0f));
+                        if (ter.Below(after[a] - new Vector3(0, a.radius, 0))) touches.Add((a, ter, 0f));
             }
             var now = new HashSet<(Component, Component)>(touches.Select(h => (h.a, h.b)));
             foreach (var hit in touches.Where(h => !contacts.Contains((h.a, h.b)))
@@ -109,9 +110,10 @@ namespace UnityEngine
                 Send(hit.b, hit.a);
             }
             contacts = now;
+
+            Component Owner(Component c) => (Component)body[(SphereCollider)c] ?? c;
         }
 
-        static Component Owner(Component c) => (Component)c.GetComponentInParent<Rigidbody>() ?? c;
         static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
 
         static void Send(Component self, Component other)
