@@ -8,6 +8,7 @@ public class NetworkTargetController : NetworkBehaviour {
     private Vector3 rotForce;
     public GameNetworkController gameNetworkController;
     public Vector3 movementForce = new Vector3(30, 0, 0);
+    Coroutine timeDestroy;
 
 
     [SyncVar]
@@ -20,7 +21,7 @@ public class NetworkTargetController : NetworkBehaviour {
         rb = GetComponent<Rigidbody> ();
 
         if (gameNetworkController != null) {
-            StartCoroutine(TimeDestroy ());
+            timeDestroy = StartCoroutine(TimeDestroy ());
         }
     }
 
@@ -36,7 +37,9 @@ public class NetworkTargetController : NetworkBehaviour {
     }
 
     void OnCollisionEnter (Collision other) {
-        StopCoroutine(TimeDestroy());
+        if (timeDestroy != null) {
+            StopCoroutine(timeDestroy);
+        }
         if (other.gameObject.layer == 9) {
             other.gameObject.GetComponent<BulletController> ().planeController.SetCursorHitTime (5, other.gameObject.GetComponent<BulletController> ().senderID);
         }
