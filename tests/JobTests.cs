@@ -195,8 +195,13 @@ public class JobTests
         Assert.Equal(target.rb.velocity, target.velocities);
         scene.Run("wait 9");
         Assert.Equal(2, Play.All<NetworkTargetController>().Length);
+        // one that has met something keeps flying
+        NetworkTargetController bumped = Play.All<NetworkTargetController>().Single(t => t != target);
+        Play.Obstacle(bumped.transform.position);
         scene.Run("wait 110");
         Assert.True(target == null);
+        scene.Run("wait 11");
+        Assert.True(bumped != null);
     }
 
     [Fact]
@@ -220,6 +225,7 @@ public class JobTests
         Assert.Equal(plane.initPitch * 0.9f, plane.pitchMult, 4);
         Assert.Equal(plane.initThrottle, plane.throttleMultiplier);
         for (int i = 0; i < 9; i++) Hit();
+        Hit();   // what has broken off breaks no more
         Assert.False(elevator.isAttached);
         Assert.True(plane.elGone);
         Assert.Equal(0f, plane.pitchMult);
