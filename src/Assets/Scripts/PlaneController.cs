@@ -254,7 +254,7 @@ public class PlaneController : NetworkBehaviour
             }
             if (!cameraController.isCrashed)
             {
-                if ((propellorTR.parent = transform) != null)
+                if (propellorTR.parent == transform)
                 {
                     propellorTR.Rotate(Vector3.forward * ((float)throttle * 1.13f + 20f), Space.Self);
                 }
