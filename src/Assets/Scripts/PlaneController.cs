@@ -256,7 +256,7 @@ public class PlaneController : NetworkBehaviour
             {
                 if (propellorTR.parent == transform)
                 {
-                    propellorTR.Rotate(Vector3.forward * ((float)throttle * 1.13f + 20f), Space.Self);
+                    propellorTR.Rotate(Vector3.forward * (throttle * 1.13f + 20f), Space.Self);
                 }
 
                 //Flight control and soft lock control systems
@@ -378,14 +378,14 @@ public class PlaneController : NetworkBehaviour
                 if (Input.GetKeyDown(KeyCode.LeftBracket) && flapsVal > 0)     //Flaps--
                 {
                     flapsVal--;
-                    stallSpeed = 20f - ((float)flapsVal * 3f);
-                    xDrag = initXDrag * (1f + (((float)flapsVal) / 10f));
+                    stallSpeed = 20f - (flapsVal * 3f);
+                    xDrag = initXDrag * (1f + (flapsVal / 10f));
                 }
                 else if (Input.GetKeyDown(KeyCode.RightBracket) && flapsVal < 3)  //Flaps++
                 {
                     flapsVal++;
-                    stallSpeed = 20f - ((float)flapsVal * 3f);
-                    xDrag = initXDrag * (1f + (((float)flapsVal) / 10f));
+                    stallSpeed = 20f - (flapsVal * 3f);
+                    xDrag = initXDrag * (1f + (flapsVal / 10f));
                 }
 
                 if (isFiring)
@@ -480,7 +480,7 @@ public class PlaneController : NetworkBehaviour
             {
                 if (speed > 37f)
                 {
-                    res = res = 1 / (1 + (Mathf.Exp(speed / 2f - 60f)));
+                    res = 1 / (1 + (Mathf.Exp(speed / 2f - 60f)));
                 }
             }
         }
@@ -577,8 +577,7 @@ public class PlaneController : NetworkBehaviour
 
     public float ElevationLosses(float height, float num)
     {
-        float pr = 1f / (1f + Mathf.Exp((height / (num * 10f)) - num));
-        return pr;
+        return 1f / (1f + Mathf.Exp((height / (num * 10f)) - num));
     }
 
     bool isRespawnable = false;
@@ -667,8 +666,7 @@ public class PlaneController : NetworkBehaviour
             yawRot += 180f;
         }
         rot.y = yawRot;
-        Vector3[] posRot = { pos, rot };
-        return posRot;
+        return new Vector3[] { pos, rot };
     }
 
     void StartPosRot()
@@ -1096,13 +1094,11 @@ public class PlaneController : NetworkBehaviour
         {
             GameObject localPlayer = GameObject.FindGameObjectWithTag("LocalPlayer");
             PlaneController localCont = null;
-            bool hasLocal = false;
             if (localPlayer != null)
             {
                 localCont = localPlayer.GetComponent<PlaneController>();
-                hasLocal = true;
             }
-            if (hasLocal && localCont.netId == _netID)
+            if (localPlayer != null && localCont.netId == _netID)
             {
                 localCont.cursorHitTime = time;
                 return;
@@ -1126,13 +1122,11 @@ public class PlaneController : NetworkBehaviour
     {
         GameObject localPlayer = GameObject.FindGameObjectWithTag("LocalPlayer");
         PlaneController localCont = null;
-        bool hasLocal = false;
         if (localPlayer != null)
         {
             localCont = localPlayer.GetComponent<PlaneController>();
-            hasLocal = true;
         }
-        if (hasLocal && localCont.netId == _netID)
+        if (localPlayer != null && localCont.netId == _netID)
         {
             localCont.cursorHitTime = _time;
             return;
