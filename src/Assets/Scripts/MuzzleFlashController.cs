@@ -32,13 +32,7 @@ public class MuzzleFlashController : NetworkBehaviour
             StartCoroutine(TimeKill());
         }
         GameObject localPlayer = GameObject.FindGameObjectWithTag("LocalPlayer");
-        bool isTrueLocal = false;
-
-        if(localPlayer != null)
-        {
-            isTrueLocal = true;
-        }
-        if(isTrueLocal && localPlayer.GetComponent<PlaneController>().netId == senderID)
+        if(localPlayer != null && localPlayer.GetComponent<PlaneController>().netId == senderID)
         {
             transform.parent = localPlayer.transform;
             isLocalObject = true;

@@ -56,14 +56,11 @@ public class NetworkTargetController : NetworkBehaviour {
 
             PlaneController localPC = null;
 
-            bool localTrue = false;
-
             if (localObj != null) {
                 localPC = localObj.GetComponent<PlaneController> ();
-                localTrue = true;
             }
 
-            if (localTrue && localPC.netId == _netID) {
+            if (localObj != null && localPC.netId == _netID) {
                 localPC.cursorHitTime = time;
             } else {
 
@@ -93,14 +90,11 @@ public class NetworkTargetController : NetworkBehaviour {
 
         PlaneController localPC = null;
 
-        bool localTrue = false;
-
         if (localObj != null) {
             localPC = localObj.GetComponent<PlaneController> ();
-            localTrue = true;
         }
 
-        if (localTrue && localPC.netId == _netID) {
+        if (localObj != null && localPC.netId == _netID) {
             localPC.cursorHitTime = _time;
         } else {
             GameObject[] nonLocalPos = GameObject.FindGameObjectsWithTag ("NonLocalPlayer");

@@ -51,7 +51,7 @@ public class PlaneCollisionController : MonoBehaviour {
                     playParticles = true;
                     NetworkInstanceId netID = pC.netId;
 
-                        bulletCont = (other.gameObject.GetComponent<BulletController>());
+                        bulletCont = other.gameObject.GetComponent<BulletController>();
 
                         pC.SetCursorHitTime (5, bulletCont.senderID);
 
