@@ -64,8 +64,7 @@ public class CameraController : MonoBehaviour
         {
             if(isCrashed)
             {
-                Vector3 crashedCamPos = new Vector3();
-                crashedCamPos = plane.transform.position - planeDifference;
+                Vector3 crashedCamPos = plane.transform.position - planeDifference;
                 if (crashedCamPos.y < minHeight) crashedCamPos.y = minHeight;
                 transform.position = crashedCamPos;
                 transform.LookAt(plane.transform, Vector3.up);
@@ -81,8 +80,8 @@ public class CameraController : MonoBehaviour
                     yRot -= Input.GetAxis("Vertical") / (15 - planeController.sensitivity * 10);
                     yRot = Mathf.Clamp(yRot, 10, 170);
                     float y = (((yRot - 90) / 90) * defDistance);
-                    distanceFloat = Mathf.Sin(yRot * 0.01745329252f) * defDistance;
-                    planeDistance = new Vector3(Mathf.Cos(xRot * 0.01745329252f) * distanceFloat, y, -(Mathf.Sin(xRot * 0.01745329252f) * distanceFloat));
+                    distanceFloat = Mathf.Sin(yRot * Mathf.Deg2Rad) * defDistance;
+                    planeDistance = new Vector3(Mathf.Cos(xRot * Mathf.Deg2Rad) * distanceFloat, y, -(Mathf.Sin(xRot * Mathf.Deg2Rad) * distanceFloat));
                 }
                 else
                 {
@@ -99,8 +98,8 @@ public class CameraController : MonoBehaviour
                     else
                     {
                         float y = (((yRot - 90) / 90) * defDistance);
-                        distanceFloat = Mathf.Sin(yRot * 0.01745329252f) * defDistance;
-                        planeDistance = new Vector3(Mathf.Cos(xRot * 0.01745329252f) * distanceFloat, y, -(Mathf.Sin(xRot * 0.01745329252f) * distanceFloat));
+                        distanceFloat = Mathf.Sin(yRot * Mathf.Deg2Rad) * defDistance;
+                        planeDistance = new Vector3(Mathf.Cos(xRot * Mathf.Deg2Rad) * distanceFloat, y, -(Mathf.Sin(xRot * Mathf.Deg2Rad) * distanceFloat));
                     }
                 }
 
