@@ -8,7 +8,7 @@ using Xunit;
 public class JobTests
 {
     [Fact]
-    public void J01_Username_IsShownStoredAndRemembered()
+    public void Username_IsShownStoredAndRemembered()
     {
         string prefs = Path.GetTempFileName();
         Scene scene = Play.New(prefs).Lines("wait 0.02");
@@ -18,7 +18,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J02_Host_SpawnsTheLocalPlaneAndTargets()
+    public void Host_SpawnsTheLocalPlaneAndTargets()
     {
         Scene scene = Play.New().Lines("type Username Ann", "H", "wait 0.1");
         PlaneController plane = scene.Local;
@@ -30,7 +30,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J03_Join_ConnectsToTheServerHere()
+    public void Join_ConnectsToTheServerHere()
     {
         Scene scene = Play.New().Lines("S", "C", "wait 0.1");
         Assert.True(scene.Local.isLocalPlayer);
@@ -39,7 +39,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J04_ServerOnly_SpawnsTargetsWithoutAPlaneUntilStopped()
+    public void ServerOnly_SpawnsTargetsWithoutAPlaneUntilStopped()
     {
         Scene scene = Play.New().Lines("S", "wait 10.1");
         Assert.Null(scene.Local);
@@ -50,7 +50,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J05_Stop_RemovesEverythingAndAGameCanBeHostedAgain()
+    public void Stop_RemovesEverythingAndAGameCanBeHostedAgain()
     {
         Scene scene = Play.Host().Lines("Space 2", "X");
         Assert.True(scene.network.mainScreen.gameObject.activeSelf);
@@ -69,13 +69,13 @@ public class JobTests
     }
 
     [Fact]
-    public void J06_Close_QuitsTheProgram()
+    public void Close_QuitsTheProgram()
     {
         Assert.True(Play.New().Lines("click Close").quit);
     }
 
     [Fact]
-    public void J07_Fly_ThrottleFlapsAndControlsMoveThePlane()
+    public void Fly_ThrottleFlapsAndControlsMoveThePlane()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -97,7 +97,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_WorldBounds_OffTheTerrainThePlaneIsPulledBack()
+    public void WorldBounds_OffTheTerrainThePlaneIsPulledBack()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -115,7 +115,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J09_ChaseCamera_FollowsOrbitsResetsAndFlips()
+    public void ChaseCamera_FollowsOrbitsResetsAndFlips()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -131,7 +131,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_Fire_BulletsAndFlashesEveryFrameFireBrakeSteps()
+    public void Fire_BulletsAndFlashesEveryFrameFireBrakeSteps()
     {
         Scene scene = Play.Host().Lines("Space 7");
         PlaneController plane = scene.Local;
@@ -154,7 +154,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_ShootATarget_ScoresTenAndShowsTheHitCursor()
+    public void ShootATarget_ScoresTenAndShowsTheHitCursor()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -172,7 +172,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_ShootAPlayer_ScoresFiveAHit()
+    public void ShootAPlayer_ScoresFiveAHit()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -182,7 +182,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_Targets_SpawnFlySyncAndGo()
+    public void Targets_SpawnFlySyncAndGo()
     {
         Scene scene = Play.New().Lines("S", "wait 0.1");
         NetworkTargetController target = Play.All<NetworkTargetController>().Single();
@@ -205,7 +205,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_Damage_WeakensThePartUntilItBreaksOff()
+    public void Damage_WeakensThePartUntilItBreaksOff()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -234,7 +234,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_Crash_BreaksEverythingAndStopsThePlane()
+    public void Crash_BreaksEverythingAndStopsThePlane()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -253,7 +253,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_Respawn_AfterACrashCostsFifteen()
+    public void Respawn_AfterACrashCostsFifteen()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -269,7 +269,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J17_PlayerState_ReachesOtherPlayersViews()
+    public void PlayerState_ReachesOtherPlayersViews()
     {
         Scene scene = Play.Host().Lines("join Bob 0 500 0");
         PlaneController bob = Play.All<PlaneController>().Single(p => !p.isLocalPlayer);
@@ -283,7 +283,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J18_Markers_ShowPlayersInViewAndGoWithThem()
+    public void Markers_ShowPlayersInViewAndGoWithThem()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -306,7 +306,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J19_Settings_PanelSlidersAndSavedValues()
+    public void Settings_PanelSlidersAndSavedValues()
     {
         string prefs = Path.GetTempFileName();
         Scene scene = Play.New(prefs).Lines("H", "wait 0.1", "click Settings", "slide Sensitivity 0.9", "slide Linearity 0.25");
@@ -321,7 +321,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J20_NetworkSync_UsernameAndVelocityReachTheServer()
+    public void NetworkSync_UsernameAndVelocityReachTheServer()
     {
         Scene scene = Play.New().Lines("type Username Cat", "S", "C", "wait 0.1");
         PlaneController plane = scene.Local;
@@ -331,7 +331,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J21_Debris_CarriesThePartAndSparesItsOwnPlaneAtFirst()
+    public void Debris_CarriesThePartAndSparesItsOwnPlaneAtFirst()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
@@ -350,7 +350,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J22_Explosions_PlayTheirClipAndGo()
+    public void Explosions_PlayTheirClipAndGo()
     {
         Scene scene = Play.Host();
         PlaneController plane = scene.Local;
