@@ -47,10 +47,9 @@ namespace UnityEngine
         N.Quaternion q;
         Quaternion(N.Quaternion q) { this.q = q; }
         public static Quaternion identity => new Quaternion(N.Quaternion.Identity);
-        const float Rad = MathF.PI / 180f;
 
         // Unity's order: z first, then x, then y
-        public static Quaternion Euler(Vector3 e) => new Quaternion(N.Quaternion.CreateFromYawPitchRoll(e.y * Rad, e.x * Rad, e.z * Rad));
+        public static Quaternion Euler(Vector3 e) => new Quaternion(N.Quaternion.CreateFromYawPitchRoll(e.y * Mathf.Deg2Rad, e.x * Mathf.Deg2Rad, e.z * Mathf.Deg2Rad));
         internal static Quaternion AngleAxis(float radians, Vector3 axis) => new Quaternion(N.Quaternion.CreateFromAxisAngle(N.Vector3.Normalize(axis), radians));
         internal static Quaternion Inverse(Quaternion r) => new Quaternion(N.Quaternion.Inverse(r.q));
 
@@ -74,7 +73,7 @@ namespace UnityEngine
                 return new Vector3(Deg(ex), Deg(ey), Deg(ez));
             }
         }
-        static float Deg(float r) { float d = r / Rad % 360f; return d < 0 ? d + 360f : d; }
+        static float Deg(float r) { float d = r / Mathf.Deg2Rad % 360f; return d < 0 ? d + 360f : d; }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(N.Quaternion.Normalize(a.q * b.q));
         public static Vector3 operator *(Quaternion r, Vector3 v) => N.Vector3.Transform(v, r.q);
